@@ -1,0 +1,121 @@
+	using System;
+using System.Collections.Generic;
+using System.Json;
+using System.Linq;
+using IxviDor.QueryProxy;
+
+namespace IxviDor.QueryService
+{
+	public class QueryService :  IQueryService
+	{
+		readonly Dictionary<string, DirectSqlQueryProxy> directQueryProxies;
+
+		public QueryService(IEnumerable<ClientConnectionString> clientConnectionStrings)
+		{
+			directQueryProxies = clientConnectionStrings.ToDictionary(ø => ø.Name, ø => new DirectSqlQueryProxy(ø.GetConnectionString, ø.Name), StringComparer.OrdinalIgnoreCase);
+		}
+
+		public QueryResult Select(string clientDomain, string query, IEnumerable<Parameter> parameters)
+		{
+			QueryResult result = new QueryResult();
+			try
+			{
+				// Select json
+				DirectSqlQueryProxy queryProxy = GetQueryProxy(clientDomain);
+				JsonValue jsonResult = queryProxy.Select(query, parameters);
+				result.JsonResult = jsonResult.ToString();
+				result.Success = true;
+			}
+			catch (Exception e)
+			{
+				result.Error = e.ToString();
+			}
+			return result;
+		}
+
+
+		private DirectSqlQueryProxy GetQueryProxy(string clientId)
+		{
+			DirectSqlQueryProxy queryProxy;
+			if (directQueryProxies.TryGetValue(clientId, out queryProxy))
+				return queryProxy;
+
+			throw new ArgumentException("Unknown clientId ", "clientId");
+		}
+
+		public QueryResult Execute(string clientDomain, string statement, IEnumerable<Parameter> parameters)
+		{
+			QueryResult result = new QueryResult();
+			try
+			{
+				result.RowsAffected = GetQueryProxy(clientDomain).Execute(statement, parameters);
+				result.Success = true;
+			}
+			catch (Exception e)
+			{
+				result.Error = e.ToString();
+			}
+			return result;
+		}
+
+		public QueryResult CallStoredProcedure(string clientDomain, string procedureName, IEnumerable<Parameter> parameters)
+		{
+			QueryResult result = new QueryResult();
+            try
+			{
+                JsonValue jsonResult = GetQueryProxy(clientDomain).CallStoredProcedure(procedureName, parameters);
+                result.JsonResult = jsonResult.ToString();
+				result.Success = true;
+			}
+			catch (Exception e)
+			{
+				result.Error = e.ToString();
+			}
+			return result;
+		}
+
+		public ServiceStatusResult Status(string clientDomain)
+		{
+			ServiceStatusResult result = new ServiceStatusResult();
+			try
+			{
+			}
+			catch (Exception e)
+			{
+				result.Error = e.ToString();
+			}
+			return result;
+		}
+
+		public QueryBatchResult Batch(string clientDomain, IEnumerable<QueryParameterPair> queryParameters)
+		{
+			List<QueryResult> results = new List<QueryResult>();
+
+			foreach (QueryParameterPair queryParameterPair in queryParameters)
+			{
+				switch (queryParameterPair.QueryType)
+				{
+					case QueryType.Execute:
+						results.Add(Execute(clientDomain, queryParameterPair.Text, queryParameterPair.Parameters));
+						break;
+
+					case QueryType.Select:
+						// Select
+						results.Add(Select(clientDomain, queryParameterPair.Text, queryParameterPair.Parameters));
+						break;
+
+					case QueryType.StoredProcedure:
+						// Stored procedure
+						results.Add(CallStoredProcedure(clientDomain, queryParameterPair.Text, queryParameterPair.Parameters));
+						break;
+
+					case QueryType.Statement:
+						// Statement
+						throw new NotSupportedException("Statement queries are not supported.");
+				}
+			}
+
+			return new QueryBatchResult(results.ToArray());
+		}
+	}
+}
