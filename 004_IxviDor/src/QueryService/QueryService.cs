@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Json;
 using System.Linq;
 using IxviDor.QueryProxy;
+using NormeTix.Support;
 
 namespace IxviDor.QueryService
 {
@@ -79,6 +80,8 @@ namespace IxviDor.QueryService
 			ServiceStatusResult result = new ServiceStatusResult();
 			try
 			{
+				result.SqlVersion = GetQueryProxy(clientDomain).Scalar<string>("SELECT @@version");
+				result.ServiceVersion = typeof(QueryService).Assembly.GetVersionString();
 			}
 			catch (Exception e)
 			{
@@ -95,7 +98,7 @@ namespace IxviDor.QueryService
 			{
 				switch (queryParameterPair.QueryType)
 				{
-					case QueryType.Execute:
+					case QueryType.NonQuery:
 						results.Add(Execute(clientDomain, queryParameterPair.Text, queryParameterPair.Parameters));
 						break;
 
@@ -109,7 +112,7 @@ namespace IxviDor.QueryService
 						results.Add(CallStoredProcedure(clientDomain, queryParameterPair.Text, queryParameterPair.Parameters));
 						break;
 
-					case QueryType.Statement:
+					case QueryType.Scalar:
 						// Statement
 						throw new NotSupportedException("Statement queries are not supported.");
 				}

@@ -20,6 +20,12 @@ namespace NormeTix.Support
             rightMapping = new Dictionary<TRight, TLeft>(rightComparer ?? EqualityComparer<TRight>.Default);
         }
 
+        public void Add(TLeft left, TRight right)
+        {
+            leftMapping.Add(left, right);
+            rightMapping.Add(right, left);
+        }
+
         public TRight Left(TLeft key)
         {
             return leftMapping[key];

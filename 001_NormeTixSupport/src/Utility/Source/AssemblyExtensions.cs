@@ -37,7 +37,7 @@ namespace NormeTix.Support
             var attribute = assembly.GetCustomAttributes(typeof(AssemblyVersionAttribute), false).OfType<AssemblyVersionAttribute>().SingleOrDefault();
 
             if (attribute == null)
-                return null;
+                return assembly.GetName().Version.ToString();
 
             return attribute.Version;
         }

@@ -1,0 +1,2 @@
+CREATE TABLE DbConfig (Name NVARCHAR(50) NOT NULL PRIMARY KEY, Value NVARCHAR(200) NULL);
+INSERT INTO DbConfig (Name, Value) VALUES ('SchemaVersion', '1');
