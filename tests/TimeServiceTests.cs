@@ -6,8 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceProcess;
+using System.Threading;
+using System.Windows.Forms;
 using IxviDor.QueryProxy;
 using IxviDor.QueryService;
 using Mono.Data.Sqlite;
@@ -31,14 +34,25 @@ namespace NormeTix.Tests
 
             var connectionStrings = new List<ClientConnectionString> { new ClientConnectionString("tests", sqlServer.ConnectionString()) };
             host = new QueryServiceHost(typeof(QueryService), connectionStrings, new Uri(url));
-            host.Open();
+            OnThreadOfItsOwn(host.Open);
             client = new QueryServiceClient(new BasicHttpBinding(), new EndpointAddress(url));
         }
 
         public void Dispose()
         {
             client.Close();
-            host.Close();
+            OnThreadOfItsOwn(host.Close);
+        }
+
+        /// <summary>
+        /// Mono's ServiceHost.Open leaves a TransactionScope on its thread that Close completes,
+        /// which fails any later SqlConnection.Open there: a test thread must not hold it.
+        /// </summary>
+        static void OnThreadOfItsOwn(ThreadStart action)
+        {
+            var thread = new Thread(action);
+            thread.Start();
+            thread.Join();
         }
 
         [Fact]
@@ -144,6 +158,121 @@ namespace NormeTix.Tests
 
                 Assert.NotEqual(0, program.ExitCode);
                 Assert.Contains("/unknown", output);
+            }
+        }
+    }
+}
+
+namespace NormeTix.Tests
+{
+    [Collection("SqlServer")]
+    public class SettingsFormTests
+    {
+        private readonly SqlServerFixture sqlServer;
+
+        public SettingsFormTests(SqlServerFixture sqlServer)
+        {
+            this.sqlServer = sqlServer;
+        }
+
+        static Control Find(Control parent, string name)
+        {
+            return parent.Controls.Find(name, true).Single();
+        }
+
+        static void Edit(Control parent, string name, string text)
+        {
+            var control = Find(parent, name);
+            control.Text = text;
+            foreach (Binding binding in control.DataBindings)
+                binding.WriteValue();
+        }
+
+        static bool TestConnection(string test, string connectionString, out string error)
+        {
+            var arguments = new object[] { connectionString, null };
+            var passed = (bool)typeof(ConnectionStringEditor).GetMethod(test, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ConnectionStringEditor(), arguments);
+            error = (string)arguments[1];
+            return passed;
+        }
+
+        [Fact]
+        public void TheEditorEditsAConnectionStringThroughItsBindings()
+        {
+            var connectionString = new ClientConnectionString("old", "Data Source=db;Initial Catalog=A;User ID=u;Password=p");
+            using (var form = new Form())
+            {
+                var editor = new ConnectionStringEditor { ClientConnectionString = connectionString };
+                var nameTextBox = new TextBox();
+                editor.BindNameTextBox(nameTextBox);
+                form.Controls.Add(editor);
+                form.Controls.Add(nameTextBox);
+                form.Show();
+
+                Edit(form, "sqlServerComboBox", "server");
+                Edit(form, "sqlPortTextBox", "1500");
+                Edit(form, "sqlDatabaseTextBox", "B");
+                Edit(form, "sqlUserTextBox", "v");
+                Edit(form, "sqlPasswordTextBox", "q");
+                nameTextBox.Text = "new";
+                nameTextBox.DataBindings[0].WriteValue();
+
+                Assert.Equal("new", connectionString.Name);
+                Assert.Equal("Data Source=server,1500;Initial Catalog=B;Integrated Security=False;User ID=v;Password=q", connectionString.GetConnectionString());
+
+                var windowsAuthentication = (CheckBox)Find(form, "sqlWindowsAuthCheckBox");
+                windowsAuthentication.Checked = true;
+                windowsAuthentication.DataBindings[0].WriteValue();
+
+                Assert.True(connectionString.UseWindowsSecurity);
+                Assert.False(Find(form, "sqlUserTextBox").Enabled);
+                Assert.False(Find(form, "sqlPasswordTextBox").Enabled);
+            }
+        }
+
+        [Fact]
+        public void TheEditorsConnectionTestNeedsTheNormeTixSchemaAndTheRightPassword()
+        {
+            string error;
+            Assert.True(TestConnection("TestSqlConnection", sqlServer.ConnectionString("NormeTix"), out error), error);
+            Assert.True(TestConnection("TestNormeTixSqlConnection", sqlServer.ConnectionString("NormeTix"), out error), error);
+
+            Assert.True(TestConnection("TestSqlConnection", sqlServer.ConnectionString("Tests"), out error), error);
+            Assert.False(TestConnection("TestNormeTixSqlConnection", sqlServer.ConnectionString("Tests"), out error));
+            Assert.Contains("no such table: DbConfig", error);
+
+            Assert.False(TestConnection("TestSqlConnection", sqlServer.ConnectionString("NormeTix", "wrong"), out error));
+            Assert.Contains("Login failed for user 'sa'", error);
+        }
+
+        [Fact]
+        public void TheSettingsFormSavesAnEditedConnectionStringAndUrl()
+        {
+            var settings = Settings.Current;
+            var url = settings.IxviDorUrl;
+            var edited = settings.ConnectionStrings.Single(c => c.Name == "tests");
+            try
+            {
+                using (var form = new SettingsForm())
+                {
+                    form.Show();
+                    ((ListBox)Find(form, "connectionStringsListBox")).SelectedItem = edited;
+                    Edit(form, "nameTextBox", "edited");
+                    Edit(form, "sqlDatabaseTextBox", "NormeTix");
+                    Find(form, "ixviDorUrlTextBox").Text = "http://localhost:8735/IxviDor";
+                    ((Button)Find(form, "saveButton")).PerformClick();
+                }
+
+                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                Assert.Equal("NormeTix", new ClientConnectionString("edited", config.ConnectionStrings.ConnectionStrings["edited"].ConnectionString).Database);
+                Assert.Equal("http://localhost:8735/IxviDor", config.AppSettings.Settings["IxviDorUrl"].Value);
+            }
+            finally
+            {
+                edited.Name = "tests";
+                edited.Database = "Tests";
+                settings.IxviDorUrl = url;
+                settings.Save();
             }
         }
     }

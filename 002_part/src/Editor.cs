@@ -326,7 +326,7 @@ namespace NormeTix.Time.Service
             //
             sqlWindowsAuthCheckBox.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             sqlWindowsAuthCheckBox.AutoSize = true;
-            sqlWindowsAuthCheckBox.DataBindings.Add(new Binding("CheckState", sqlConnectionStringBindingSource, "UseWindowsSecurity", true));
+            sqlWindowsAuthCheckBox.DataBindings.Add(new Binding("Checked", sqlConnectionStringBindingSource, "UseWindowsSecurity", true));
             sqlWindowsAuthCheckBox.Location = new System.Drawing.Point(98, 101);
             sqlWindowsAuthCheckBox.Name = "sqlWindowsAuthCheckBox";
             sqlWindowsAuthCheckBox.Size = new System.Drawing.Size(162, 17);

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.ServiceProcess;
+using System.Windows.Forms;
 using NormeTix.Support;
 
 namespace NormeTix.Time.Service
@@ -15,9 +16,16 @@ namespace NormeTix.Time.Service
 
         public override void Run(CommandLine commandLine)
         {
-            var invalidSwitches = commandLine.GetInvalidSwitches("console");
+            var invalidSwitches = commandLine.GetInvalidSwitches("console", "config");
             if (invalidSwitches.Length > 0)
                 throw new CommandLineException(1, "Unknown switch: /" + string.Join(", /", invalidSwitches));
+
+            if (commandLine.IsSet("config"))
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new SettingsForm());
+                return;
+            }
 
             if (!commandLine.IsSet("console"))
             {
