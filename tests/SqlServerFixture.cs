@@ -3,6 +3,8 @@ using System.IO;
 using NormeTix.SqlServerStandIn;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NormeTix.Tests
 {
     /// <summary>

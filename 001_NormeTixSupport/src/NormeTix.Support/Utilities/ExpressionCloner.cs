@@ -5,6 +5,7 @@ namespace NormeTix.Support
 	public class ExpressionCloner : ExpressionVisitor
 	{
 		public static readonly ExpressionCloner Default = new ExpressionCloner();
+		private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression> parameters = new System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression>();
 
 		protected override Expression VisitConstant(ConstantExpression node)
 		{
@@ -28,7 +29,7 @@ namespace NormeTix.Support
 
 		protected override Expression VisitParameter(ParameterExpression node)
 		{
-			return Expression.Parameter(node.Type, node.Name);
+			return parameters.GetValue(node, p => Expression.Parameter(p.Type, p.Name));
 		}
 	}
 }

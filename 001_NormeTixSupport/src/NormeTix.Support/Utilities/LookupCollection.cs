@@ -30,7 +30,8 @@ namespace NormeTix.Support
 
 		public bool TryGetValue(TKey key, out TValue value)
 		{
-			return Dictionary.TryGetValue(key, out value);
+			value = default(TValue);
+			return Dictionary != null && Dictionary.TryGetValue(key, out value);
 		}
 
 		protected override TKey GetKeyForItem(TValue item)

@@ -209,7 +209,7 @@ namespace NormeTix.Support
 			string args = string.Join(", ",
 				type.GetGenericArguments().Select(t => GetDisplayName(t, type, flags, genericBegin, genericEnd)).ToArray());
 
-			return sb + type.Name.Substring(0, index) + genericBegin + args + genericEnd;
+			return sb + (index < 0 ? type.Name : type.Name.Substring(0, index)) + genericBegin + args + genericEnd;
 		}
 
 		private  static string GetNormalTypeName(Type type, TypeDisplayNameFlags flags, 

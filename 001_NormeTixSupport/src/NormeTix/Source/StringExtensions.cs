@@ -61,7 +61,7 @@ namespace NormeTix.Support
                                 var m = UnicodeMatcher.Match(source, i);
                                 if (m.Success)
                                 {
-                                    i += m.Length;
+                                    i += m.Length - 1;
                                     var v = Int32.Parse(m.Value, NumberStyles.HexNumber);
 
                                     resultBuilder.Append(Char.ConvertFromUtf32(v));
@@ -75,7 +75,7 @@ namespace NormeTix.Support
                                 var m = HexMatcher.Match(source, i);
                                 if (m.Success)
                                 {
-                                    i += m.Length;
+                                    i += m.Length - 1;
                                     var v = Int32.Parse(m.Value, NumberStyles.HexNumber);
 
                                     resultBuilder.Append(Char.ConvertFromUtf32(v));

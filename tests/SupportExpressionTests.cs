@@ -1,0 +1,45 @@
+using System;
+using System.Linq.Expressions;
+using NormeTix.Support;
+using Xunit;
+
+namespace NormeTix.Tests
+{
+    public class SupportExpressionTests
+    {
+        [Fact]
+        public void CloneGivesAnEquivalentLambdaThatCompiles()
+        {
+            Expression<Func<int, int>> expression = x => x + 1;
+
+            var clone = expression.Clone();
+
+            Assert.NotSame(expression, clone);
+            Assert.NotSame(expression.Parameters[0], clone.Parameters[0]);
+            Assert.Equal(expression.ToString(), clone.ToString());
+            Assert.Equal(2, clone.Compile()(1));
+            Assert.Null(((Expression)null).Clone());
+        }
+
+        [Fact]
+        public void ToDebugStringIndentsTheTree()
+        {
+            Expression<Func<int, int>> expression = x => x + 1;
+            var lines = expression.ToDebugString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+
+            Assert.Equal(new[] { "Expression<Func<Int32, Int32>>", "    BinaryExpression", "        ParameterExpression", "        ConstantExpression", "    ParameterExpression" }, lines);
+            Assert.Equal("(null)", ((Expression)null).ToDebugString());
+        }
+
+        [Fact]
+        public void GenerateCodeWritesTheStatementsThatBuildTheTree()
+        {
+            Expression<Func<int, int>> expression = x => x + 1;
+
+            var code = expression.GenerateCode();
+
+            Assert.Contains("System.Linq.Expressions.ParameterExpression x = System.Linq.Expressions.Expression.Parameter(typeof(int), \"x\");", code);
+            Assert.Contains("expression = System.Linq.Expressions.Expression.Lambda<System.Func<int, int>>(System.Linq.Expressions.Expression.MakeBinary(System.Linq.Expressions.ExpressionType.Add, x, System.Linq.Expressions.Expression.Constant(1), false, null), x);", code);
+        }
+    }
+}
