@@ -48,13 +48,6 @@ namespace NormeTix.Tests
             }
         }
 
-        static void OnThreadOfItsOwn(ThreadStart action)
-        {
-            var thread = new Thread(action);
-            thread.Start();
-            thread.Join();
-        }
-
         [Fact]
         public void WeakReferencesGiveTheirTargetAndItsHash()
         {
@@ -73,7 +66,7 @@ namespace NormeTix.Tests
         {
             var notifier = new Notifier();
             var calls = 0;
-            OnThreadOfItsOwn(() => new PropertyChangedWeakEventListener<List<string>, Notifier>(new List<string>(), notifier, (t, n, e) => calls++));
+            TimeServiceTests.OnThreadOfItsOwn(() => new PropertyChangedWeakEventListener<List<string>, Notifier>(new List<string>(), notifier, (t, n, e) => calls++));
             notifier.Name = "a";
             GC.Collect();
             GC.WaitForPendingFinalizers();

@@ -48,7 +48,7 @@ namespace NormeTix.Tests
         /// Mono's ServiceHost.Open leaves a TransactionScope on its thread that Close completes,
         /// which fails any later SqlConnection.Open there: a test thread must not hold it.
         /// </summary>
-        static void OnThreadOfItsOwn(ThreadStart action)
+        internal static void OnThreadOfItsOwn(ThreadStart action)
         {
             var thread = new Thread(action);
             thread.Start();
