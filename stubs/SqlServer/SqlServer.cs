@@ -57,7 +57,7 @@ namespace NormeTix.SqlServerStandIn
             using (connection = Open(database, true))
                 foreach (var batch in Regex.Split(script, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                     if (batch.Trim().Length > 0)
-                        TdsSession.Execute(connection, batch, new System.Collections.Generic.KeyValuePair<string, object>[0], new TdsWriter(), false);
+                        TdsSession.Execute(connection, batch, TdsSession.NoParameters, new TdsWriter(), false);
         }
 
         public int Start(int port)

@@ -17,6 +17,7 @@ namespace NormeTix.SqlServerStandIn
         const byte Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF;
         const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         internal static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        internal static readonly KeyValuePair<string, object>[] NoParameters = new KeyValuePair<string, object>[0];
         static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+\[?(\w+)\]?(.*?)\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
 
         private readonly SqlServer server;
@@ -49,7 +50,7 @@ namespace NormeTix.SqlServerStandIn
                         break;
                     }
                     else if (type == 0x01)
-                        Respond(response, () => Execute(database, Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)), new KeyValuePair<string, object>[0], response, false));
+                        Respond(response, () => Execute(database, Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)), NoParameters, response, false));
                     else if (type == 0x03)
                         Respond(response, () => Call(message, response));
                     else if (type == 0x06)
