@@ -46,6 +46,7 @@ namespace NormeTix.Tests
             Assert.Equal(3, proxy.Scalar<int>("SELECT COUNT(0) FROM Items"));
             Assert.Equal("3", proxy.Scalar<string>("SELECT MAX(Id) FROM Items WHERE Name LIKE @name", new Parameter("@name", "t%")));
             Assert.Equal(0, proxy.Scalar<int>("SELECT Id FROM Items WHERE Id > 9"));
+            Assert.Equal(0, proxy.Scalar<int>("SELECT MAX(Id) FROM Items WHERE Id > 9"));
             Assert.Null(proxy.Scalar(typeof(string), "SELECT Note FROM Items WHERE Id = 1"));
         }
 
@@ -61,6 +62,8 @@ namespace NormeTix.Tests
             var result = proxy.CallStoredProcedure("ItemsAbove", new Parameter("@min", 1));
 
             Assert.Equal("[{\"Id\":2,\"Name\":\"two\"},{\"Id\":3,\"Name\":\"three\"}]", result["rows"].ToString());
+            Assert.Equal(2, proxy.CallStoredProcedure("dbo.ItemsAbove", new Parameter("@min", 1))["rows"].Count);
+            Assert.Equal(2, proxy.CallStoredProcedure("ItemsAbove {0}", new Parameter("@min", 1))["rows"].Count);
         }
 
         [Fact]
@@ -71,6 +74,7 @@ namespace NormeTix.Tests
             batch.Add(new QueryParameterPair(QueryType.NonQuery, "UPDATE Items SET Total = Total WHERE Id = @id", new Parameter("@id", 1)));
             batch.Add(new QueryParameterPair(QueryType.Select, "SELECT Name FROM Items WHERE Id = 3"));
             batch.Add(new QueryParameterPair(QueryType.StoredProcedure, "[dbo].[ItemsAbove]", new Parameter("@min", 2)));
+            batch.Add(new QueryParameterPair(QueryType.Scalar, "SELECT MAX(Id) FROM Items"));
 
             var results = proxy.Batch(batch);
 
@@ -78,6 +82,7 @@ namespace NormeTix.Tests
             Assert.Equal(1, (int)results[1]);
             Assert.Equal("three", (string)results[2]["rows"][0]["Name"]);
             Assert.Equal(1, results[3]["rows"].Count);
+            Assert.Equal(3, (int)results[4]);
             Assert.Throws<ArgumentException>(() => proxy.Batch());
         }
 

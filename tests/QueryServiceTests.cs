@@ -24,7 +24,11 @@ namespace NormeTix.Tests
             Assert.Equal(3, result.Results.Length);
             Assert.All(result.Results, r => Assert.False(r.Success));
             Assert.All(result.Results, r => Assert.Contains("Unknown clientId", r.Error));
-            Assert.Throws<NotSupportedException>(() => service.Batch("unknown", new[] { new QueryParameterPair(QueryType.Scalar, "SELECT 1") }));
+
+            result = service.Batch("unknown", new[] { new QueryParameterPair(QueryType.Select, "SELECT 1"), new QueryParameterPair(QueryType.Scalar, "SELECT 1") });
+
+            Assert.Equal(2, result.Results.Length);
+            Assert.Contains("NotSupportedException", result.Results[1].Error);
         }
     }
 }

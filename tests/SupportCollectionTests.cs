@@ -35,6 +35,7 @@ namespace NormeTix.Tests
             Assert.Equal("1", arguments["a"]);
             Assert.Equal("x y", arguments["B"]);
             Assert.False(arguments.ContainsKey("flag"));
+            Assert.Equal("2", new Uri("http://host/path?a=1&A=2").GetQueryArgumentDictionary()["a"]);
             Assert.Same(ReadOnlyDictionary<string, string>.Empty, new Uri("http://host/path").GetQueryArgumentDictionary());
         }
 
@@ -107,6 +108,8 @@ namespace NormeTix.Tests
             Assert.Equal(new[] { 1, 2 }, new[] { 1 }.AsQueryable().Concat(2));
             Assert.Equal(new[] { 1, 2 }, ((IEnumerator<int>)new List<int> { 1, 2 }.GetEnumerator()).Enumerate());
             Assert.Equal(new object[] { 1, 2 }, new[] { 1, 2 }.GetEnumerator().Enumerate().Cast<object>());
+            Assert.Equal(new[] { 2, 4 }, new[] { 1, 2 }.Select(i => i * 2).GetEnumerator().Enumerate());
+            Assert.Equal(new object[] { 2, 4 }, ((System.Collections.IEnumerable)new[] { 1, 2 }.Select(i => i * 2)).GetEnumerator().Enumerate().Cast<object>());
             Assert.True(2.IsAnyOf(1, 2));
             Assert.True(3.IsNoneOf(1, 2));
             Assert.False(2.IsNoneOf(1, 2));

@@ -36,6 +36,7 @@ namespace NormeTix.Tests
             Assert.Equal(new[] { "console" }, commandLine.Switches);
             Assert.Equal("14", commandLine.Properties["PORT"]);
             Assert.Equal("a b", commandLine.Properties["name"]);
+            Assert.Equal("2", new CommandLine("prog.exe /port=1 /PORT=2").Properties["port"]);
             Assert.True(commandLine.IsSet("/Console"));
             Assert.False(commandLine.IsSet("config"));
             Assert.Throws<ArgumentNullException>(() => commandLine.IsSet());

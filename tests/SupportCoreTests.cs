@@ -33,6 +33,14 @@ namespace NormeTix.Tests
         }
 
         [Fact]
+        public void GetRelativePathGivesThePathBelowTheParent()
+        {
+            var parent = Path.Combine(Path.GetTempPath(), "a b");
+
+            Assert.Equal("c d.txt", PathTools.GetRelativePath(Path.Combine(parent, "c d.txt"), parent));
+        }
+
+        [Fact]
         public void MatchWildcardsHandlesStarsDoubleStarsAndAlternatives()
         {
             Assert.True(PathTools.MatchWildcards("Report.TXT", "*.txt"));
@@ -123,6 +131,7 @@ namespace NormeTix.Tests
         public void GetDisplayNameNamesGenericAndNestedTypes()
         {
             Assert.Equal("Int32", typeof(int).GetDisplayName());
+            Assert.Equal("DayOfWeek", typeof(DayOfWeek).GetDisplayName(TypeDisplayNameFlags.NameOnly));
             Assert.Equal("Dictionary<String, List<Int32>>", typeof(Dictionary<string, List<int>>).GetDisplayName(TypeDisplayNameFlags.NameOnly));
             Assert.Equal("Dictionary<,>", typeof(Dictionary<,>).GetDisplayName(TypeDisplayNameFlags.NameOnly));
             Assert.Equal("NormeTix.Tests.SupportCoreTests+Inner[Int32];assembly=NormeTix.Tests", typeof(Inner<int>).GetDisplayName(TypeDisplayNameFlags.FullyQualifiedNames, '[', ']'));
@@ -149,6 +158,8 @@ namespace NormeTix.Tests
             Assert.Equal(@"a\u0001b\n", "a\u0001b\n".Escape());
             Assert.Equal("A\u00e9!\U0001F600q", @"\x41\u00e9!\U0001F600\q".Unescape());
             Assert.Equal("abc", @"abc\".Unescape());
+            Assert.Equal("\u00e9ABCD", @"\u00e9ABCD".Unescape());
+            Assert.Equal("\uD83D\uDE00\uD83D\uDE00\u123456789", @"\uD83D\uDE00\xD83D\xDE00\x123456789".Unescape());
             Assert.Null(((string)null).Escape());
             Assert.True("".IsNullOrEmpty());
             Assert.True(" ".IsNullOrWhiteSpace());

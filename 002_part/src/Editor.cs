@@ -94,7 +94,7 @@ namespace NormeTix.Time.Service
         {
             using (new WaitCursor())
             {
-                Cursor = Cursors.WaitCursor;
+                Cursor.Current = Cursors.WaitCursor;
                 sqlServerComboBox.Items.Clear();
                 var instance = System.Data.Sql.SqlDataSourceEnumerator.Instance;
                 var dataTable = instance.GetDataSources();

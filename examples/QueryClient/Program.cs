@@ -23,11 +23,20 @@ namespace IxviDor.Examples
 
             using (var client = new QueryServiceClient(new BasicHttpBinding(), new EndpointAddress(url)))
             {
-                var status = client.Status(domain);
-                Console.WriteLine(status.Error ?? string.Format("SQL: {0}, service: {1}", status.SqlVersion, status.ServiceVersion));
+                try
+                {
+                    var status = client.Status(domain);
+                    Console.WriteLine(status.Error ?? string.Format("SQL: {0}, service: {1}", status.SqlVersion, status.ServiceVersion));
 
-                var result = client.Select(domain, commandLine.Arguments[0], new Parameter[0]);
-                Console.WriteLine(result.Success ? result.JsonResult : result.Error);
+                    var result = client.Select(domain, commandLine.Arguments[0], new Parameter[0]);
+                    Console.WriteLine(result.Success ? result.JsonResult : result.Error);
+                }
+                catch
+                {
+                    // A faulted channel can't be closed: abort it, so the call's own error is the one shown.
+                    client.Abort();
+                    throw;
+                }
             }
         }
     }

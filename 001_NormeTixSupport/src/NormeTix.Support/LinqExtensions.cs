@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections;
 
@@ -18,7 +19,14 @@ namespace NormeTix.Support
 		{
 			if (enumerator != null)
 			{
-				enumerator.Reset();
+				try
+				{
+					enumerator.Reset();
+				}
+				catch (NotSupportedException)
+				{
+					// Iterators and LINQ operators can't reset: go on from where they stand.
+				}
 				while (enumerator.MoveNext())
 					yield return enumerator.Current;
 			}
@@ -33,7 +41,14 @@ namespace NormeTix.Support
 		{
 			if (enumerator != null)
 			{
-				enumerator.Reset();
+				try
+				{
+					enumerator.Reset();
+				}
+				catch (NotSupportedException)
+				{
+					// Iterators and LINQ operators can't reset: go on from where they stand.
+				}
 				while (enumerator.MoveNext())
 					yield return enumerator.Current;
 			}

@@ -53,7 +53,7 @@ namespace NormeTix.Support
 			{
 				lock (bindings)
 				{
-					var binding = bindings.Last(b => b.Key == propertyName);
+					var binding = bindings.LastOrDefault(b => b.Key == propertyName);
 					bindings.Remove(binding);
 				}
 			}

@@ -33,6 +33,9 @@ namespace NormeTix.Support
         {
             identifiers.Clear();
             identifiers.Add("expression");
+            statements.Clear();
+            expressionCache.Clear();
+            expressionStack.Clear();
 
             this.Visit(expression);
 
@@ -66,7 +69,12 @@ namespace NormeTix.Support
         public override Expression Visit(Expression node)
         {
             ExpressionCacheEntry entry;
-            if (this.expressionCache.TryGetValue(node, out entry))
+            if (node == null)
+            {
+                this.expressionStack.Push(
+                    () => new CodePrimitiveExpression(null));
+            }
+            else if (this.expressionCache.TryGetValue(node, out entry))
             {
                 entry.AddReference();
                 this.expressionStack.Push(
@@ -155,7 +163,7 @@ namespace NormeTix.Support
             this.RegisterExpression(node, "subExpression");
             object value = node.Value;
             Type type = node.Type;
-            TypeCode typeCode = Type.GetTypeCode(type);
+            TypeCode typeCode = type.IsEnum ? TypeCode.Object : Type.GetTypeCode(type);
             switch (typeCode)
             {
                 case TypeCode.DBNull:
@@ -206,13 +214,26 @@ namespace NormeTix.Support
                 case TypeCode.Single:
                 case TypeCode.Double:
                 case TypeCode.Decimal:
-                case TypeCode.DateTime:
                 case TypeCode.String:
                     this.expressionStack.Push(
                         () =>
                         {
                             var entry = this.CreateCall("Constant", node,
                                 () => new CodePrimitiveExpression(node.Value));
+                            return entry.OptimizedCodeExpression;
+                        });
+                    break;
+
+                case TypeCode.DateTime:
+                    this.expressionStack.Push(
+                        () =>
+                        {
+                            var entry = this.CreateCall("Constant", node,
+                                () => new CodeObjectCreateExpression(typeof(DateTime),
+                                    new CodePrimitiveExpression(((DateTime)value).Ticks),
+                                    new CodeFieldReferenceExpression(
+                                        new CodeTypeReferenceExpression(typeof(DateTimeKind)),
+                                        ((DateTime)value).Kind.ToString())));
                             return entry.OptimizedCodeExpression;
                         });
                     break;
@@ -286,7 +307,11 @@ namespace NormeTix.Support
             {
                 case MemberTypes.Field:
                 case MemberTypes.Property:
-                    this.Visit(node.Expression);
+                    if (node.Expression == null)
+                        this.expressionStack.Push(
+                            () => new CodeTypeOfExpression(node.Member.DeclaringType));
+                    else
+                        this.Visit(node.Expression);
                     this.RegisterExpression(node);
                     var arguments = new List<Func<CodeExpression>>();
                     arguments.Add(this.expressionStack.Pop());
@@ -359,7 +384,7 @@ namespace NormeTix.Support
 
         protected override Expression VisitParameter(ParameterExpression node)
         {
-            this.RegisterExpression(node, node.Name);
+            this.RegisterExpression(node, string.IsNullOrEmpty(node.Name) ? "parameter" : node.Name);
             this.expressionStack.Push(
                 () =>
                 {

@@ -114,7 +114,8 @@ namespace IxviDor.QueryService
 
 					case QueryType.Scalar:
 						// Statement
-						throw new NotSupportedException("Statement queries are not supported.");
+						results.Add(new QueryResult { Error = new NotSupportedException("Statement queries are not supported.").ToString() });
+						break;
 				}
 			}
 

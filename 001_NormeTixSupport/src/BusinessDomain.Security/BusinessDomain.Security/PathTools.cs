@@ -62,7 +62,7 @@ namespace NormeTix.Support
             }
 
             Uri uri = new Uri(path);
-            string relativePath = new Uri(parentDirectory).MakeRelativeUri(uri).ToString().Replace('/', '\\');
+            string relativePath = Uri.UnescapeDataString(new Uri(parentDirectory).MakeRelativeUri(uri).ToString()).Replace('/', '\\');
             return relativePath;
         }
 

@@ -96,6 +96,7 @@ namespace NormeTix.Support
 			else
 			{
 				timer.Interval = timeSpan.TotalMilliseconds;
+				timeRemaining = timeSpan;
 			}
 		}
 

@@ -26,6 +26,13 @@ namespace NormeTix.Support
 
 		protected CompositeException(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
+			exceptions = (Exception[])info.GetValue("Exceptions", typeof(Exception[]));
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("Exceptions", exceptions);
 		}
 
 		public ReadOnlyCollection<Exception> Exceptions

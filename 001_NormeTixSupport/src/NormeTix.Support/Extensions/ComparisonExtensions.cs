@@ -18,7 +18,7 @@ namespace NormeTix.Support
 
 		public static bool IsNoneOf<T>(this T value, IEnumerable<T> items)
 		{
-			if (items == null) return false;
+			if (items == null) return true;
 			return !items.Contains(value);
 		}
 

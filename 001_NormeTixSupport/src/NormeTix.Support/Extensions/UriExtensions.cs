@@ -14,7 +14,7 @@ namespace NormeTix.Support
 			var questionMarkIndex = uriString.IndexOf('?');
 			if (questionMarkIndex >= 0)
 			{
-				var querySource = uriString.Substring(questionMarkIndex + 1);
+				var querySource = uriString.Substring(questionMarkIndex + 1).Split('#')[0];
 				var queryKeyValuePairs = querySource.Split('&')
 					.Select(ToKeyValuePair)
 					.Where(p => p.Key != null);
@@ -22,7 +22,7 @@ namespace NormeTix.Support
 				var dictionary = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
 				foreach (var queryPair in queryKeyValuePairs)
 				{
-					dictionary.Add(queryPair.Key, queryPair.Value);
+					dictionary[queryPair.Key] = queryPair.Value;
 				}
 
 				return new ReadOnlyDictionary<string, string>(dictionary);

@@ -6,6 +6,7 @@ namespace NormeTix.Support
 	{
 		public static readonly ExpressionCloner Default = new ExpressionCloner();
 		private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression> parameters = new System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression>();
+		private readonly System.Runtime.CompilerServices.ConditionalWeakTable<LabelTarget, LabelTarget> labels = new System.Runtime.CompilerServices.ConditionalWeakTable<LabelTarget, LabelTarget>();
 
 		protected override Expression VisitConstant(ConstantExpression node)
 		{
@@ -24,7 +25,7 @@ namespace NormeTix.Support
 
 		protected override LabelTarget VisitLabelTarget(LabelTarget node)
 		{
-			return Expression.Label(node.Type, node.Name);
+			return node == null ? null : labels.GetValue(node, l => Expression.Label(l.Type, l.Name));
 		}
 
 		protected override Expression VisitParameter(ParameterExpression node)

@@ -161,7 +161,7 @@ namespace NormeTix.Support
 			var match = PropertyMatch.Match(value);
 			if (match.Success)
 			{
-				properties.Add(match.Groups[1].Value, match.Groups[2].Value);
+				properties[match.Groups[1].Value] = match.Groups[2].Value;
 				return;
 			}
 

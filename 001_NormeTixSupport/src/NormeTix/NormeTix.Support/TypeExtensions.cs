@@ -175,7 +175,7 @@ namespace NormeTix.Support
 				throw new ArgumentNullException("type");
 
 			TypeCode typeCode = Type.GetTypeCode(type);
-			if (typeCode != TypeCode.Object)
+			if (typeCode != TypeCode.Object && !type.IsEnum)
 				return typeCode.ToString();
 
 			string name = "";
@@ -241,6 +241,8 @@ namespace NormeTix.Support
 
 			var typeName = type.Name;
 			string[] parts = typeName.Split('`');
+			if (parts.Length == 1)
+				return sb + typeName;
 			int num = int.Parse(parts[1], CultureInfo.InvariantCulture);
 
 			string commas;

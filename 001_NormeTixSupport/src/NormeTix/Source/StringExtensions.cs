@@ -8,7 +8,8 @@ namespace NormeTix.Support
     public static class StringExtensions
     {
         private static readonly Regex UnicodeMatcher = new Regex(@"\G[0-9a-fA-F]{4}(?:[0-9a-fA-F]{4})?", RegexOptions.Singleline | RegexOptions.Compiled);
-        private static readonly Regex HexMatcher = new Regex(@"\G[0-9a-fA-F]{1,8}", RegexOptions.Singleline | RegexOptions.Compiled);
+        private static readonly Regex ShortUnicodeMatcher = new Regex(@"\G[0-9a-fA-F]{4}", RegexOptions.Singleline | RegexOptions.Compiled);
+        private static readonly Regex HexMatcher = new Regex(@"\G[0-9a-fA-F]{1,4}", RegexOptions.Singleline | RegexOptions.Compiled);
 
         public static string Unescape(this string source)
         {
@@ -58,15 +59,16 @@ namespace NormeTix.Support
                         case 'u':
                             {
                                 i++;
-                                var m = UnicodeMatcher.Match(source, i);
+                                var m = (c == 'u' ? ShortUnicodeMatcher : UnicodeMatcher).Match(source, i);
                                 if (m.Success)
                                 {
                                     i += m.Length - 1;
                                     var v = Int32.Parse(m.Value, NumberStyles.HexNumber);
 
-                                    resultBuilder.Append(Char.ConvertFromUtf32(v));
+                                    resultBuilder.Append(v > 0xFFFF ? Char.ConvertFromUtf32(v) : ((char)v).ToString());
                                     break;
                                 }
+                                i--;
                                 break;
                             }
                         case 'x':
@@ -78,9 +80,10 @@ namespace NormeTix.Support
                                     i += m.Length - 1;
                                     var v = Int32.Parse(m.Value, NumberStyles.HexNumber);
 
-                                    resultBuilder.Append(Char.ConvertFromUtf32(v));
+                                    resultBuilder.Append((char)v);
                                     break;
                                 }
+                                i--;
                                 break;
                             }
                         default:

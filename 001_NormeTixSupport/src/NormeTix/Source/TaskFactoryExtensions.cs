@@ -41,7 +41,7 @@ namespace NormeTix.Support
             var tasksArray = tasks.ToArray();
             if (tasksArray.Length > 0)
             {
-                Task.Factory.ContinueWhenAll(tasksArray, t =>
+                taskFactory.ContinueWhenAll(tasksArray, t =>
                 {
                     if (waitHandlesArray.Length > 0)
                     {
@@ -53,7 +53,7 @@ namespace NormeTix.Support
             }
             else
             {
-                Task.Factory.StartNew(() =>
+                taskFactory.StartNew(() =>
                 {
                     if (waitHandlesArray.Length > 0)
                     {

@@ -22,6 +22,8 @@ namespace NormeTix.Support
 
         public void Add(TLeft left, TRight right)
         {
+            if (rightMapping.ContainsKey(right))
+                throw new ArgumentException("An item with the same key has already been added.", "right");
             leftMapping.Add(left, right);
             rightMapping.Add(right, left);
         }

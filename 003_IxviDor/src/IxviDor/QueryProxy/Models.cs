@@ -255,12 +255,13 @@ namespace IxviDor.QueryProxy
 
         public T Scalar<T>(string query, IEnumerable<Parameter> parameters)
         {
-            return (T)Scalar(typeof(T), query, parameters);
+            var value = Scalar(typeof(T), query, parameters);
+            return value == null ? default(T) : (T)value;
         }
 
         public T Scalar<T>(string query, params Parameter[] parameters)
         {
-            return (T)Scalar(typeof(T), query, parameters);
+            return Scalar<T>(query, (IEnumerable<Parameter>)parameters);
         }
 
         public object Scalar(Type type, string query, params Parameter[] parameters)
@@ -337,7 +338,9 @@ namespace IxviDor.QueryProxy
                     ConsoleLogger.WriteLine(p.ToString());
             }
 
-            if (!(procedureName.StartsWith("[dbo].")))
+            // Parameters go by name: drop placeholders such as "readAccountData {0}, {1}".
+            procedureName = procedureName.Split('{')[0].Trim();
+            if (!(procedureName.StartsWith("[dbo].")) && !procedureName.Contains("."))
                 procedureName = string.Format("[dbo].[{0}]", procedureName);
 
             ConsoleLogger.WriteLine("EXEC " + procedureName + " " + string.Join(", ", parameters.Select(p => p.Key)));
@@ -382,7 +385,8 @@ namespace IxviDor.QueryProxy
                     case QueryType.StoredProcedure:
                         pkg.Add(CallStoredProcedure(pair.Text, pair.Parameters)); break;
                     case QueryType.Scalar:
-                        var result = Scalar(pair.ScalarType, pair.Text, pair.Parameters);
+                        // ScalarType is no DataMember: a pair received through the service keeps the database's type.
+                        var result = Scalar(pair.ScalarType ?? typeof(object), pair.Text, pair.Parameters);
                         pkg.Add(ToJson(result));
                         break;
                 }

@@ -9,6 +9,7 @@ namespace IxviDor.QueryService
 		private string name;
 
 		public ClientConnectionString(string name, string connectionString)
+			: this()
 		{
 			Name = name;
 			if (connectionString != null)
