@@ -19,14 +19,7 @@ namespace NormeTix.Support
 		{
 			if (enumerator != null)
 			{
-				try
-				{
-					enumerator.Reset();
-				}
-				catch (NotSupportedException)
-				{
-					// Iterators and LINQ operators can't reset: go on from where they stand.
-				}
+				Reset(enumerator);
 				while (enumerator.MoveNext())
 					yield return enumerator.Current;
 			}
@@ -41,16 +34,21 @@ namespace NormeTix.Support
 		{
 			if (enumerator != null)
 			{
-				try
-				{
-					enumerator.Reset();
-				}
-				catch (NotSupportedException)
-				{
-					// Iterators and LINQ operators can't reset: go on from where they stand.
-				}
+				Reset(enumerator);
 				while (enumerator.MoveNext())
 					yield return enumerator.Current;
+			}
+		}
+
+		private static void Reset(IEnumerator enumerator)
+		{
+			try
+			{
+				enumerator.Reset();
+			}
+			catch (NotSupportedException)
+			{
+				// Iterators and LINQ operators can't reset: go on from where they stand.
 			}
 		}
 	}
