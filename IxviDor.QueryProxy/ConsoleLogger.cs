@@ -30,10 +30,10 @@ namespace IxviDor.QueryProxy
             {
                 try
                 {
-                    var li = str;
-                    if (args != null && args.Length > 0) li = string.Format(str, args);
-                    if (newLine) li += Environment.NewLine;
-                    Enqueue(li);
+                    var line = str;
+                    if (args != null && args.Length > 0) line = string.Format(str, args);
+                    if (newLine) line += Environment.NewLine;
+                    Enqueue(line);
                 }
                 catch
                 {
@@ -50,9 +50,9 @@ namespace IxviDor.QueryProxy
 
         static void Worker()
         {
-            foreach (var li in logQueue.GetConsumingEnumerable())
+            foreach (var line in logQueue.GetConsumingEnumerable())
             {
-                Console.Write(li);
+                Console.Write(line);
             }
         }
     }

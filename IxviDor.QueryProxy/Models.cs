@@ -345,8 +345,7 @@ namespace IxviDor.QueryProxy
 
             ConsoleLogger.WriteLine("EXEC " + procedureName + " " + string.Join(", ", parameters.Select(p => p.Key)));
             
-            var res =  this.CallStoredProcedureCore(procedureName, parameters);
-            return res;
+            return this.CallStoredProcedureCore(procedureName, parameters);
         }
         /// <summary>
         /// Runs a stored procedure usualy returning data rows. To run a stored procedure not expecting to return data, use the Execute method instead to avoid unknown status codes from SQL.

@@ -64,10 +64,10 @@ namespace IxviDor.QueryService
 
 			Database = builder.InitialCatalog;
 
-			string[] temp = builder.DataSource.Split(',');
-			Instance = temp[0];
-			if (temp.Length > 1)
-				Port = int.Parse(temp[1]);
+			string[] dataSource = builder.DataSource.Split(',');
+			Instance = dataSource[0];
+			if (dataSource.Length > 1)
+				Port = int.Parse(dataSource[1]);
 			else
 				Port = 1433;
 

@@ -13,7 +13,7 @@ namespace IxviDor.QueryService
 
 		public QueryService(IEnumerable<ClientConnectionString> clientConnectionStrings)
 		{
-			directQueryProxies = clientConnectionStrings.ToDictionary(ø => ø.Name, ø => new DirectSqlQueryProxy(ø.GetConnectionString, ø.Name), StringComparer.OrdinalIgnoreCase);
+			directQueryProxies = clientConnectionStrings.ToDictionary(connectionString => connectionString.Name, connectionString => new DirectSqlQueryProxy(connectionString.GetConnectionString, connectionString.Name), StringComparer.OrdinalIgnoreCase);
 		}
 
 		public QueryResult Select(string clientDomain, string query, IEnumerable<Parameter> parameters)

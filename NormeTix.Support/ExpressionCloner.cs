@@ -1,12 +1,13 @@
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 
 namespace NormeTix.Support
 {
 	public class ExpressionCloner : ExpressionVisitor
 	{
 		public static readonly ExpressionCloner Default = new ExpressionCloner();
-		private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression> parameters = new System.Runtime.CompilerServices.ConditionalWeakTable<ParameterExpression, ParameterExpression>();
-		private readonly System.Runtime.CompilerServices.ConditionalWeakTable<LabelTarget, LabelTarget> labels = new System.Runtime.CompilerServices.ConditionalWeakTable<LabelTarget, LabelTarget>();
+		private readonly ConditionalWeakTable<ParameterExpression, ParameterExpression> parameters = new ConditionalWeakTable<ParameterExpression, ParameterExpression>();
+		private readonly ConditionalWeakTable<LabelTarget, LabelTarget> labels = new ConditionalWeakTable<LabelTarget, LabelTarget>();
 
 		protected override Expression VisitConstant(ConstantExpression node)
 		{

@@ -126,8 +126,8 @@ namespace NormeTix.Support
             this.expressionStack.Push(
                 () =>
                 {
-                    var entry2 = this.CreateCall("MakeBinary", node, arguments);
-                    return entry2.OptimizedCodeExpression;
+                    var entry = this.CreateCall("MakeBinary", node, arguments);
+                    return entry.OptimizedCodeExpression;
                 });
 
             return node;

@@ -17,8 +17,7 @@ namespace NormeTix.Support
 			MemberExpression me = expression.Body as MemberExpression;
 			if (me == null) { throw new InvalidOperationException("Expected Member Expression"); }
 			if (me.Member.MemberType != System.Reflection.MemberTypes.Property) { throw new InvalidOperationException("Expected Property Member"); }
-			string name = me.Member.Name;
-			return name;
+			return me.Member.Name;
 		}
 
 		private interface IChangeDetectionHandler : IDisposable

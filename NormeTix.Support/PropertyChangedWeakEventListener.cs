@@ -13,18 +13,18 @@ namespace NormeTix.Support
                 instance,
                 (l, t) =>
                 {
-                    var s = t as INotifyPropertyChanged;
+                    var notifier = t as INotifyPropertyChanged;
 
-                    if (s != null)
-                        s.PropertyChanged += l.Invoke;
+                    if (notifier != null)
+                        notifier.PropertyChanged += l.Invoke;
                 },
 
                 (l, t) =>
                 {
-                    var s = t as INotifyPropertyChanged;
+                    var notifier = t as INotifyPropertyChanged;
 
-                    if (s != null)
-                        s.PropertyChanged -= l.Invoke;
+                    if (notifier != null)
+                        notifier.PropertyChanged -= l.Invoke;
                 },
 
                 eventCallback

@@ -199,17 +199,16 @@ namespace NormeTix.Support
 		private static string GetGenericTypeName(Type type, TypeDisplayNameFlags flags, 
 			char genericBegin, char genericEnd)
 		{
-			var sb = "";
+			var prefix = "";
 			if (type.IsNested)
-				sb = GetTypeName(type.DeclaringType, flags, genericBegin, genericEnd) + "+";
+				prefix = GetTypeName(type.DeclaringType, flags, genericBegin, genericEnd) + "+";
 
-			string typeNames = type.Name;
-			int index = typeNames.IndexOf('`');
+			int index = type.Name.IndexOf('`');
 
 			string args = string.Join(", ",
 				type.GetGenericArguments().Select(t => GetDisplayName(t, type, flags, genericBegin, genericEnd)).ToArray());
 
-			return sb + (index < 0 ? type.Name : type.Name.Substring(0, index)) + genericBegin + args + genericEnd;
+			return prefix + (index < 0 ? type.Name : type.Name.Substring(0, index)) + genericBegin + args + genericEnd;
 		}
 
 		private  static string GetNormalTypeName(Type type, TypeDisplayNameFlags flags, 
@@ -235,14 +234,14 @@ namespace NormeTix.Support
 		private static string GetGenericTypeDefinitionName(Type type, 
 			TypeDisplayNameFlags flags, char genericBegin, char genericEnd)
 		{
-			var sb = "";
+			var prefix = "";
 			if (type.IsNested)
-				sb = GetTypeName(type.DeclaringType, flags, genericBegin, genericEnd) + "+";
+				prefix = GetTypeName(type.DeclaringType, flags, genericBegin, genericEnd) + "+";
 
 			var typeName = type.Name;
 			string[] parts = typeName.Split('`');
 			if (parts.Length == 1)
-				return sb + typeName;
+				return prefix + typeName;
 			int num = int.Parse(parts[1], CultureInfo.InvariantCulture);
 
 			string commas;
@@ -251,7 +250,7 @@ namespace NormeTix.Support
 			else
 				commas = "";
 
-			return sb + parts[0] + genericBegin + commas + genericEnd;
+			return prefix + parts[0] + genericBegin + commas + genericEnd;
 		}
 	}
 }

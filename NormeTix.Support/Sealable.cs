@@ -13,8 +13,8 @@ namespace NormeTix.Support
 			OnSealing();
 			IsSealed = true;
 
-			var seal = Sealed;
-			if (seal != null) seal(this, EventArgs.Empty);
+			var handler = Sealed;
+			if (handler != null) handler(this, EventArgs.Empty);
 		}
 
 		protected virtual void OnSealing()

@@ -76,8 +76,8 @@ namespace NormeTix.Support
 
         protected virtual void OnSealed()
         {
-            var sealed_ = Sealed;
-            if (sealed_ != null) sealed_(this, EventArgs.Empty);
+            var handler = Sealed;
+            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         protected virtual void OnSealing()
